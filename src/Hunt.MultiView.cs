@@ -1605,6 +1605,31 @@ namespace HuntMultiView
         }
 
         /// <summary>
+        /// Splits the client area into the main frame and the side pane. Focus mode gives the
+        /// main frame everything. An open side pane takes what the main frame's share (_sideSplit)
+        /// leaves, or, when the source-aspect layout fits the side itself, whatever the main
+        /// sources' aspect leaves. A side that was opened and is now closed keeps a 28 px restore
+        /// strip on its edge.
+        /// </summary>
+        private void ComputePanes(out Rectangle main, out Rectangle side)
+        {
+            Rectangle client = ClientRectangle;
+            main = client; side = Rectangle.Empty;
+            if (_focusedSlot >= 0) return;
+            int mainWidth;
+            if (_sideEnabled)
+                mainWidth = UsesSourceAspectSizing && _sourceLayout.FitSide
+                    ? (int)Math.Round(_sourceLayout.MainRatio * client.Height)
+                    : (int)Math.Round(client.Width * ClampRatio(_sideSplit));
+            else if (_sideWasOpened) mainWidth = client.Width - Math.Min(28, client.Width);
+            else return;
+            mainWidth = Math.Max(0, Math.Min(client.Width, mainWidth));
+            int rest = client.Width - mainWidth;
+            main = new Rectangle(_sideOnLeft ? client.X + rest : client.X, client.Y, mainWidth, client.Height);
+            if (_sideEnabled) side = new Rectangle(_sideOnLeft ? client.X : main.Right, client.Y, rest, client.Height);
+        }
+
+        /// <summary>
         /// In focus mode only the focused slot gets a rectangle, the whole client area. Otherwise
         /// the main cells are filled and the side slot gets its pane minus the toolbar strip at the
         /// top, or nothing when the pane is not taller than the strip.

@@ -141,7 +141,7 @@ namespace HuntMultiView
         }
 
         // 기간([from, to)) 안의 기록. 캐릭터를 주면 그 캐릭터의 기록만 돌려준다.
-        public static IEnumerable<HuntRecord> Between(DateTime fromKst, DateTime toKstExclusive, string character)
+        public static IEnumerable<HuntRecord> Between(DateTime fromKst, DateTime toKstExclusive, string character = null)
         {
             foreach (HuntRecord r in Data.Records)
             {

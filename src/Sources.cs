@@ -143,6 +143,26 @@ namespace HuntMultiView
             return (Math.Abs(ratio - 1.0) < 0.06 || ratio < 0.2 || ratio > 5.0) ? 1.0 : ratio;
         }
 
+        /// <summary>
+        /// Full-height fill for the side pane: the frame is scaled to the destination height. A
+        /// result wider than the destination keeps the destination and trims the frame's sides
+        /// equally; a narrower one is centred horizontally and shows the whole frame.
+        /// </summary>
+        internal static void FitHeight(Rectangle destination, Rectangle frame, out Rectangle render, out Rectangle source)
+        {
+            render = destination; source = frame;
+            if (frame.Width <= 0 || frame.Height <= 0 || destination.Width <= 0 || destination.Height <= 0) return;
+            double scale = destination.Height / (double)frame.Height;
+            int width = (int)Math.Round(frame.Width * scale);
+            if (width <= destination.Width)
+            {
+                render = new Rectangle(destination.X + (destination.Width - width) / 2, destination.Y, Math.Max(1, width), destination.Height);
+                return;
+            }
+            int visible = Math.Max(1, Math.Min(frame.Width, (int)Math.Round(destination.Width / scale)));
+            source = new Rectangle(frame.X + (frame.Width - visible) / 2, frame.Y, visible, frame.Height);
+        }
+
         internal static NativeMethods.DWM_THUMBNAIL_PROPERTIES Properties(
             SideSourceFrame frame, Rectangle selectedSource, Rectangle destination)
         {

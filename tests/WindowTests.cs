@@ -91,6 +91,14 @@ namespace HuntMultiView.Tests
             Assert.Equal(new Size(800, 600), minimized.Size);
             Assert.False(SideSourceGeometry.FromSizes(Size.Empty, Size.Empty, Size.Empty).IsValid);
 
+            Rectangle render, trimmed;
+            SideSourceGeometry.FitHeight(new Rectangle(10, 40, 300, 500), new Rectangle(0, 0, 1000, 1000), out render, out trimmed);
+            Assert.Equal(new Rectangle(10, 40, 300, 500), render);
+            Assert.Equal(new Rectangle(200, 0, 600, 1000), trimmed);
+            SideSourceGeometry.FitHeight(new Rectangle(0, 40, 300, 500), new Rectangle(0, 0, 100, 1000), out render, out trimmed);
+            Assert.Equal(new Rectangle(125, 40, 50, 500), render);
+            Assert.Equal(new Rectangle(0, 0, 100, 1000), trimmed);
+
             var p = SideSourceGeometry.Properties(f, new Rectangle(0, 0, 10, 10), Rectangle.Empty);
             Assert.False(p.fVisible);
             Assert.True(p.fSourceClientAreaOnly);
