@@ -35,6 +35,7 @@ namespace HuntMultiView
 
     static class NexonApi
     {
+        // The HUNTMULTIVIEW_OPENAPI environment variable, when set, replaces this address.
         const string Base = "https://open.api.nexon.com/maplestory/v1/";
 
         static NexonApi()
@@ -50,7 +51,7 @@ namespace HuntMultiView
             // than an HTTP error.
             if (string.IsNullOrWhiteSpace(apiKey)) throw new NexonException("넥슨 Open API 키를 먼저 입력해 주세요.");
 
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Base + path);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create((Environment.GetEnvironmentVariable("HUNTMULTIVIEW_OPENAPI") ?? Base) + path);
             request.Method = "GET";
             request.Timeout = 15000;
             request.ReadWriteTimeout = 15000;
