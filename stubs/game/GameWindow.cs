@@ -27,7 +27,7 @@ namespace GameStub
         readonly Timer _timer = new Timer();
         readonly Font _ui = new Font("Noto Sans CJK KR", 9f);
         readonly Font _uiBold = new Font("Noto Sans CJK KR", 9f, FontStyle.Bold);
-        readonly Font _small = new Font("Noto Sans CJK KR", 7f, FontStyle.Bold);
+        readonly Font _small = new Font("DejaVu Sans", 8f, FontStyle.Bold);
         GameValues _values;
         // Player position along the walked platform (0..1) and the walking direction.
         float _walk = 0.3f;
@@ -207,8 +207,8 @@ namespace GameStub
             if (_values.Fragments > 0)
             {
                 int cx = cells[0].X, cy = cells[0].Y;
-                PointF[] shard = { new PointF(cx + 18, cy + 3), new PointF(cx + 27, cy + 14), new PointF(cx + 20, cy + 31), new PointF(cx + 10, cy + 18) };
-                PointF[] facet = { new PointF(cx + 18, cy + 6), new PointF(cx + 22, cy + 15), new PointF(cx + 18, cy + 24), new PointF(cx + 14, cy + 17) };
+                PointF[] shard = { new PointF(cx + 19, cy + 2), new PointF(cx + 28, cy + 12), new PointF(cx + 22, cy + 28), new PointF(cx + 12, cy + 15) };
+                PointF[] facet = { new PointF(cx + 19, cy + 5), new PointF(cx + 23, cy + 13), new PointF(cx + 20, cy + 21), new PointF(cx + 16, cy + 15) };
                 using (SolidBrush b = new SolidBrush(Color.FromArgb(134, 58, 214))) g.FillPolygon(b, shard);
                 using (SolidBrush b = new SolidBrush(Color.FromArgb(196, 156, 250))) g.FillPolygon(b, facet);
                 using (Pen p = new Pen(Color.FromArgb(74, 28, 134))) g.DrawPolygon(p, shard);
@@ -232,7 +232,7 @@ namespace GameStub
             Fill(g, Color.White, field);
             using (Pen p = new Pen(Color.FromArgb(120, 122, 132))) g.DrawRectangle(p, field.X, field.Y, field.Width - 1, field.Height - 1);
             using (StringFormat f = new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center })
-                g.DrawString(_values.Meso.ToString("#,0", Inv), _ui, Brushes.Black, new RectangleF(field.X, field.Y, field.Width - 4, field.Height), f);
+                g.DrawString(_values.Meso.ToString("#,0", Inv), _uiBold, Brushes.Black, new RectangleF(field.X, field.Y, field.Width - 4, field.Height), f);
         }
 
         // Item count: small white digits with a dark rim at the slot's lower left.
@@ -241,8 +241,8 @@ namespace GameStub
             string text = count.ToString(Inv);
             for (int dx = -1; dx <= 1; dx++)
                 for (int dy = -1; dy <= 1; dy++)
-                    if (dx != 0 || dy != 0) g.DrawString(text, _small, Brushes.Black, cell.X + 1 + dx, cell.Bottom - 13 + dy);
-            g.DrawString(text, _small, Brushes.White, cell.X + 1, cell.Bottom - 13);
+                    if (dx != 0 || dy != 0) g.DrawString(text, _small, Brushes.Black, cell.X + 1 + dx, cell.Bottom - 15 + dy);
+            g.DrawString(text, _small, Brushes.White, cell.X + 1, cell.Bottom - 15);
         }
 
         // The game's pointer: a light hand about 24 pixels tall, white on the finger shading to
