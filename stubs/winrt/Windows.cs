@@ -3,8 +3,9 @@
  * reflection (assembly "Windows"), built for Mono on Linux. Only the members WinOcr calls are here.
  * Recognition is handed to Debian's tesseract: the bitmap is written as a PPM file, tesseract's TSV
  * output gives the words and their boxes, and words are grouped into lines as tesseract numbered
- * them. Korean ("ko") uses the kor data; English ("en") serves WinOcr's digit engine only, so it is
- * held to digits and the punctuation numbers are written with.
+ * them. Korean ("ko") uses the kor data and takes the image as a block of lines; English ("en")
+ * serves WinOcr's digit engine only, so it takes the image as one line and is held to digits and
+ * the punctuation numbers are written with.
  */
 using System;
 using System.Collections.Generic;
@@ -184,7 +185,7 @@ namespace Windows.Media.Ocr
                     { rgb[j] = bgra[i + 2]; rgb[j + 1] = bgra[i + 1]; rgb[j + 2] = bgra[i]; }
                     s.Write(rgb, 0, rgb.Length);
                 }
-                string args = "\"" + file + "\" stdout -l " + _data + " --psm 6"
+                string args = "\"" + file + "\" stdout -l " + _data + " --psm " + (_whitelist != null ? "7" : "6")
                     + (_whitelist != null ? " -c tessedit_char_whitelist=" + _whitelist : string.Empty) + " tsv";
                 return Lines(Tesseract(args));
             }
