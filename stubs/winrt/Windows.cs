@@ -185,8 +185,8 @@ namespace Windows.Media.Ocr
                     { rgb[j] = bgra[i + 2]; rgb[j + 1] = bgra[i + 1]; rgb[j + 2] = bgra[i]; }
                     s.Write(rgb, 0, rgb.Length);
                 }
-                string args = "\"" + file + "\" stdout -l " + _data + " --psm " + (_whitelist != null ? "7" : "6")
-                    + (_whitelist != null ? " -c tessedit_char_whitelist=" + _whitelist : string.Empty) + " tsv";
+                string args = "\"" + file + "\" stdout -l " + _data
+                    + (_whitelist != null ? " --psm 7 -c tessedit_char_whitelist=" + _whitelist : " --psm 6") + " tsv";
                 return Lines(Tesseract(args));
             }
             finally { try { File.Delete(file); } catch (IOException) { } }
