@@ -1136,6 +1136,8 @@ namespace HuntMultiView
             NativeMethods.UnregisterHotKey(Handle, HotkeyControlCenter);
             for (int i = 0; i < SlotCount; i++) ReleaseThumbnail(i);
             try { if (_hud != null && !_hud.IsDisposed) _hud.Close(); } catch { }
+            // Glyphs learned in the last few seconds are still waiting for GlyphBook's batched write.
+            GlyphBook.Save(true);
         }
 
         /// <summary>
