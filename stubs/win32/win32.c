@@ -62,7 +62,7 @@ static Window root;
 static pthread_mutex_t mu = PTHREAD_RECURSIVE_MUTEX_INITIALIZER_NP;
 static int xerr;                        /* last X error on our connection since lock() */
 static XErrorHandler chained;           /* Mono's (or Xlib's) handler, for other connections */
-enum { WM_STATE_, WM_S0, NET_NAME, UTF8, NET_STATE, HIDDEN, MAX_H, MAX_V, NET_PID, NET_ACTIVE, SWF_POST, ATOMS };
+enum { WM_STATE_, WM_S0, NET_NAME, UTF8, NET_STATE, HIDDEN, MAX_H, MAX_V, NET_PID, NET_ACTIVE, SWF_POST, NET_RESTACK, ABOVE, ATOMS };
 static Atom atom[ATOMS];
 
 static int on_error(Display *d, XErrorEvent *e)
@@ -80,7 +80,8 @@ static void init(void)
     snprintf(s0, sizeof s0, "WM_S%d", DefaultScreen(dpy));
     char *names[ATOMS] = { "WM_STATE", s0, "_NET_WM_NAME", "UTF8_STRING", "_NET_WM_STATE",
         "_NET_WM_STATE_HIDDEN", "_NET_WM_STATE_MAXIMIZED_HORZ", "_NET_WM_STATE_MAXIMIZED_VERT",
-        "_NET_WM_PID", "_NET_ACTIVE_WINDOW", "_SWF_PostMessageAtom" };
+        "_NET_WM_PID", "_NET_ACTIVE_WINDOW", "_SWF_PostMessageAtom", "_NET_RESTACK_WINDOW",
+        "_NET_WM_STATE_ABOVE" };
     XInternAtoms(dpy, names, ATOMS, False, atom);
     XkbSetDetectableAutoRepeat(dpy, True, NULL);
     XSelectInput(dpy, root, SubstructureNotifyMask);
@@ -425,7 +426,15 @@ API BOOL GetClientRect(HWND h, RECT *r)
 {
     XWindowAttributes a;
     if (!h || !lock()) return 0;
+    XWindowAttributes pa;
+    Window p = 0;
     BOOL ok = XGetWindowAttributes(dpy, h, &a) != 0;
+    /* Under a window manager Mono may make a titled form's client window larger than the window
+       holding it; only the part its parent shows is the client area. */
+    if (ok && top_if_handle(h) && (p = parent_of(h)) && p != root && XGetWindowAttributes(dpy, p, &pa)) {
+        if (a.x + a.width > pa.width) a.width = pa.width - a.x;
+        if (a.y + a.height > pa.height) a.height = pa.height - a.y;
+    }
     if (ok) { r->left = r->top = 0; r->right = a.width; r->bottom = a.height; }
     unlock();
     return ok;
@@ -482,7 +491,22 @@ API BOOL SetWindowPos(HWND h, intptr_t after, int x, int y, int cx, int cy, unsi
     else if (!(flags & 2)) XMoveWindow(dpy, w, x, y);          /* SWP_NOSIZE */
     else if (!(flags & 1)) XResizeWindow(dpy, w, cx > 0 ? cx : 1, cy > 0 ? cy : 1);
     if (!(flags & 4)) {                                         /* SWP_NOZORDER */
-        if (after == 0 || after == -1) XRaiseWindow(dpy, w);    /* HWND_TOP, HWND_TOPMOST */
+        if (after == -1 && !net_state(w, atom[ABOVE])) {       /* HWND_TOPMOST: the WM's "above" layer */
+            /* Set on the window for a window manager that has yet to take it on, asked of one
+               that already has it; a window manager drops the state whenever a window is hidden. */
+            XChangeProperty(dpy, w, atom[NET_STATE], XA_ATOM, 32, PropModeAppend, (unsigned char *)&atom[ABOVE], 1);
+            XClientMessageEvent e = { .type = ClientMessage, .window = w, .message_type = atom[NET_STATE],
+                .format = 32, .data.l = { 1, (long)atom[ABOVE], 0, 2 } };
+            XSendEvent(dpy, root, False, SubstructureRedirectMask | SubstructureNotifyMask, (XEvent *)&e);
+        }
+        if (after == 0 || after == -1) {                        /* HWND_TOP, HWND_TOPMOST */
+            XRaiseWindow(dpy, w);
+            /* A window manager may keep a window it did not focus under the active one; asked
+               as a pager would ask, it raises it all the same. */
+            XClientMessageEvent e = { .type = ClientMessage, .window = w, .message_type = atom[NET_RESTACK],
+                .format = 32, .data.l = { 2, 0, Above } };
+            XSendEvent(dpy, root, False, SubstructureRedirectMask | SubstructureNotifyMask, (XEvent *)&e);
+        }
         else if (after == 1) XLowerWindow(dpy, w);              /* HWND_BOTTOM */
     }
     BOOL ok = synced();
