@@ -36,5 +36,19 @@ namespace HuntMultiView.Tests
                     Assert.True(wide.Width > AppTheme.TextWidth(longValue, f) + AppTheme.Px(48));
             }
         }
+
+        [Fact]
+        public void ButtonStyledPrimaryThenPlainStaysPlainWhenReenabled()
+        {
+            using (var button = new System.Windows.Forms.Button())
+            {
+                AppTheme.StyleButton(button, true);
+                Assert.Equal(AppTheme.Accent, button.BackColor);
+                AppTheme.StyleButton(button, false);
+                button.Enabled = false;
+                button.Enabled = true;
+                Assert.Equal(AppTheme.Surface, button.BackColor);
+            }
+        }
     }
 }
