@@ -1,8 +1,8 @@
 /*
  * Stand-in for the Windows API on X11 (Linux, Mono, Xvfb): the user32.dll, gdi32.dll and
  * dwmapi.dll functions that src/NativeMethods.cs declares, built as libwin32.so by build.sh and
- * loaded by Mono for those three names through the dllmap in win32.dll.config, which the build
- * copies beside the program's assembly.
+ * loaded by Mono for those three names through the dllmap in win32.dll.config, which the program's
+ * build on Linux takes as its application config.
  *
  * A window handle is the X window that Mono hands out as Control.Handle: for a top-level form
  * its client window, the only child of the window that the window manager sees (the "client"
