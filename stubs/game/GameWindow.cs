@@ -5,12 +5,14 @@
  * is set; at the bottom the dark EXP strip; the inventory open on its etc tab with the Sol Erda
  * fragment, its count and the meso amount; over the client a light hand drawn where the mouse is,
  * as the game draws its cursor. The values file named on the command line is polled and re-read.
+ * Its top-level window carries a window class of its own, as a game's window does.
  */
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Globalization;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace GameStub
@@ -47,6 +49,29 @@ namespace GameStub
             _timer.Tick += delegate { Tick(); };
             _timer.Start();
         }
+
+        // A game's window has a window class of its own. Mono's windows carry no WM_CLASS, so the
+        // stand-in gives its top-level window (the parent of Mono's client window, which is the
+        // form's handle) one, which GetClassName in stubs/win32 reports.
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            IntPtr display = XOpenDisplay(IntPtr.Zero), root, top, children;
+            int count;
+            XQueryTree(display, Handle, out root, out top, out children, out count);
+            XFree(children);
+            ClassHint hint = new ClassHint { Name = "GameClient", Class = "GameClient" };
+            XSetClassHint(display, top, ref hint);
+            XCloseDisplay(display);
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct ClassHint { public string Name, Class; }
+        [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
+        [DllImport("libX11.so.6")] static extern int XSetClassHint(IntPtr display, IntPtr window, ref ClassHint hint);
+        [DllImport("libX11.so.6")] static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
+        [DllImport("libX11.so.6")] static extern int XFree(IntPtr data);
+        [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
 
         void Apply(GameValues values)
         {
