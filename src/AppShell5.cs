@@ -47,6 +47,11 @@ namespace HuntMultiView
         /// images are rebuilt only when the Start or End reading object changes.
         /// </summary>
         HuntReading _shown;
+        /// <summary>
+        /// The result image on the clipboard. It stays alive there, because Mono's X11 clipboard
+        /// converts it only when a program asks for it; the card's next copy frees it.
+        /// </summary>
+        Bitmap _copied;
 
         public HuntSlotCard(MultiViewForm host, int slot)
         {
@@ -120,6 +125,10 @@ namespace HuntMultiView
             {
                 var h = Ui.Text(heads[i], 8.5f, false, AppTheme.Faint);
                 h.Margin = new Padding(0, 0, AppTheme.Px(14), AppTheme.Px(2));
+                // The headers give the value columns their minimum widths, the live "now" column
+                // a narrower one (70 against 96). On a value cell the minimum would be where Mono
+                // wraps its text, which breaks a ten-digit meso in two.
+                if (i > 0) h.MinimumSize = new Size(AppTheme.Px(i == 2 ? 70 : 96), 0);
                 stats.Controls.Add(h, i, 0);
             }
             string[] labels = { "보유 메소", "솔 에르다 조각", "경험치" };
@@ -131,10 +140,8 @@ namespace HuntMultiView
                 stats.Controls.Add(l, 0, r + 1);
                 for (int c = 0; c < 3; c++)
                 {
-                    // Column 1 is the live "now" column: it uses the row's accent color and a
-                    // narrower minimum width (70 against 96).
+                    // Column 1 is the live "now" column: it uses the row's accent color.
                     var cell = Ui.Figure("-", 10.5f, c == 1 ? accents[r] : AppTheme.Text);
-                    cell.MinimumSize = new Size(AppTheme.Px(c == 1 ? 70 : 96), 0);
                     cell.Margin = new Padding(0, AppTheme.Px(4), AppTheme.Px(14), AppTheme.Px(4));
                     _cells[r, c] = cell;
                     stats.Controls.Add(cell, c + 1, r + 1);
@@ -447,7 +454,7 @@ namespace HuntMultiView
         /// <summary>
         /// Builds four label/value pairs (meso, fragments, experience, active time) and renders
         /// them into a result card with the character name and the hunt's time range. The card goes
-        /// on the clipboard, and the bitmap is disposed afterwards.
+        /// on the clipboard and is kept until the next copy.
         /// </summary>
         void CopyImage()
         {
@@ -461,15 +468,13 @@ namespace HuntMultiView
             // An EndUtc of DateTime.MinValue means the hunt has no end time yet, so the range
             // closes at the current time.
             var end = s.EndUtc == DateTime.MinValue ? DateTime.UtcNow : s.EndUtc;
-            using (var bmp = Ui.ResultCard(s.Character + " 사냥 결과",
+            var bmp = Ui.ResultCard(s.Character + " 사냥 결과",
                 KoreanTime.FromUtc(s.StartUtc).ToString("yyyy.MM.dd HH:mm") + " ~ " + KoreanTime.FromUtc(end).ToString("HH:mm"),
-                pairs))
-            {
-                // A clipboard failure is reported in the status line instead of being thrown, and
-                // UpdateView shows either message.
-                try { Clipboard.SetImage(bmp); s.Status = "결과 이미지를 복사했습니다. Ctrl+V로 붙여 넣으세요."; }
-                catch { s.Status = "클립보드에 복사하지 못했습니다."; }
-            }
+                pairs);
+            // A clipboard failure is reported in the status line instead of being thrown, and
+            // UpdateView shows either message.
+            try { Clipboard.SetImage(bmp); if (_copied != null) _copied.Dispose(); _copied = bmp; s.Status = "결과 이미지를 복사했습니다. Ctrl+V로 붙여 넣으세요."; }
+            catch { bmp.Dispose(); s.Status = "클립보드에 복사하지 못했습니다."; }
             UpdateView();
         }
     }

@@ -30,7 +30,8 @@ namespace HuntMultiView
             _host = host;
             Text = "사냥 · 보스 · 캐릭터";
             StartPosition = FormStartPosition.CenterScreen;
-            ClientSize = new Size(1180, 780);
+            // Wide and tall enough for the recorder page's four cards to show whole on a 1600×900 screen.
+            ClientSize = new Size(1440, 870);
             MinimumSize = new Size(900, 600);
             AppTheme.StyleForm(this);
 

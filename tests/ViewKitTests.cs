@@ -38,6 +38,24 @@ namespace HuntMultiView.Tests
         }
 
         [Fact]
+        public void SplitResultImageStaysOnTheClipboardUntilTheNextCopy()
+        {
+            using (var page = new SplitPage())
+            using (var form = new System.Windows.Forms.Form())
+            {
+                form.Controls.Add(page);
+                form.Show();
+                ReplicaTests.All(page).OfType<System.Windows.Forms.TextBox>().First().Text = "1530000000";
+                var copy = ReplicaTests.All(page).OfType<System.Windows.Forms.Button>().Single(b => b.Text == "결과 이미지 복사");
+                for (int i = 0; i < 2; i++)
+                {
+                    copy.PerformClick();
+                    long n = ReplicaTests.ClipboardImageBytes(); Assert.True(n > 1000, "bytes " + n + " labels " + string.Join("|", ReplicaTests.All(page).OfType<System.Windows.Forms.Label>().Select(l => l.Text)));
+                }
+            }
+        }
+
+        [Fact]
         public void ButtonStyledPrimaryThenPlainStaysPlainWhenReenabled()
         {
             using (var button = new System.Windows.Forms.Button())
