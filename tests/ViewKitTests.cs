@@ -50,7 +50,7 @@ namespace HuntMultiView.Tests
                 for (int i = 0; i < 2; i++)
                 {
                     copy.PerformClick();
-                    long n = ReplicaTests.ClipboardImageBytes(); Assert.True(n > 1000, "bytes " + n + " labels " + string.Join("|", ReplicaTests.All(page).OfType<System.Windows.Forms.Label>().Select(l => l.Text)));
+                    Assert.True(ReplicaTests.ClipboardImageBytes() > 1000);
                 }
             }
         }
