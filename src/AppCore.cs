@@ -66,7 +66,7 @@ namespace HuntMultiView
         public RegionCanvas(Bitmap image, Rectangle initial) : this(image, initial, false) { }
         public RegionCanvas(Bitmap image, Rectangle initial, bool clampDragEdges)
         {
-            _clampDragEdges = clampDragEdges; _image = image; _selection = initial; DoubleBuffered = true; BackColor = AppTheme.Back; Cursor = Cursors.Cross; MouseDown += OnDown; MouseMove += OnMove; MouseUp += OnUp;
+            _clampDragEdges = clampDragEdges; _image = image; _selection = initial; DoubleBuffered = true; ResizeRedraw = true; BackColor = AppTheme.Back; Cursor = Cursors.Cross; MouseDown += OnDown; MouseMove += OnMove; MouseUp += OnUp;
             // In clamping mode, losing mouse capture (for example to another window) ends the drag
             // so later moves do not keep resizing the box.
             MouseCaptureChanged += delegate { if (_clampDragEdges && !Capture) _dragging = false; };

@@ -78,12 +78,13 @@ namespace HuntMultiView
             whole.Text = "전체 영역";
             whole.Width = 92;
             AppTheme.StyleButton(whole, false);
-            // Sets the full source; these values equal the spinner maxima set above.
+            // Sets the full source through the spinner maxima set above, which stay at least 1 for
+            // an empty source.
             whole.Click += delegate {
                 _x.Value = 0;
                 _y.Value = 0;
-                _w.Value = sourceSize.Width;
-                _h.Value = sourceSize.Height;
+                _w.Value = _w.Maximum;
+                _h.Value = _h.Maximum;
             };
             ok.Click += delegate { ApplyAndClose(); };
             // With right-to-left flow, the buttons read Whole Area, Cancel, Apply from left to

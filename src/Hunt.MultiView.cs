@@ -503,7 +503,7 @@ namespace HuntMultiView
 
         /// <summary>
         /// Takes three full-frame captures and decodes each on a thread-pool thread. It merges them
-        /// with HuntReader.Combine, disposes the partial readings and always disposes the bitmaps.
+        /// with HuntReader.Combine and always disposes the partial readings and the bitmaps.
         /// The merged reading goes back to the UI thread, and the callback owns it.
         /// </summary>
         internal void ReadHuntScreen(int slot, bool inventory, Action<HuntReading, string> done)
@@ -516,19 +516,18 @@ namespace HuntMultiView
                 {
                     HuntReading combined = null;
                     string failure = null;
+                    List<HuntReading> parts = new List<HuntReading>();
                     try
                     {
-                        List<HuntReading> parts = new List<HuntReading>();
                         foreach (Bitmap p in pictures) parts.Add(HuntReader.Read(new PixelFrame(p), inventory));
                         combined = HuntReader.Combine(parts);
-                        foreach (HuntReading part in parts) part.Dispose();
                         // The diagnostic save runs inside the try, before the finally disposes the
                         // bitmaps, so the last frame is still usable here.
                         if (HuntDiagnostics.Enabled && pictures.Count > 0)
                             HuntDiagnostics.Save(slot, pictures[pictures.Count - 1], combined);
                     }
                     catch (Exception ex) { failure = "판독 오류: " + ex.Message; }
-                    finally { foreach (Bitmap p in pictures) p.Dispose(); }
+                    finally { foreach (HuntReading part in parts) part.Dispose(); foreach (Bitmap p in pictures) p.Dispose(); }
                     try
                     {
                         // BeginInvoke throws once the form's handle is gone; the catch then

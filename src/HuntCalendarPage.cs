@@ -177,7 +177,7 @@ namespace HuntMultiView
             var day = month.Where(r => r.Date == _selected).OrderBy(r => r.EndedAt).ToList();
             // After moving to another month the selected date can lie outside it, so that day's
             // records are fetched on their own instead of being taken from the month list.
-            if (KoreanTime.ParseDate(_selected).Month != _month.Month)
+            if (KoreanTime.ParseDate(_selected).Month != _month.Month || KoreanTime.ParseDate(_selected).Year != _month.Year)
                 day = HuntStore.Between(KoreanTime.ParseDate(_selected), KoreanTime.ParseDate(_selected).AddDays(1), f).ToList();
             var when = KoreanTime.ParseDate(_selected);
             // A date that KoreanTime.ParseDate cannot read comes back as DateTime.MinValue and is

@@ -102,7 +102,9 @@ namespace HuntMultiView
             _r.Fragments = fragments;
             // The percent is stored as thousandths rounded by Math.Round, so 2.5 becomes 2500.
             _r.ExpPercentMilli = exp.Length > 0 ? (int?)Math.Round(pct * 1000) : null;
-            _r.ActiveSeconds = minutes * 60;
+            // An unchanged minute count keeps the seconds it was shown from, so 150 stays 150.
+            int shown = _r.ActiveSeconds > 0 ? _r.ActiveSeconds : _r.DurationSeconds;
+            _r.ActiveSeconds = minutes == shown / 60 ? shown : minutes * 60;
             // Keeps the total duration at least as long as the active time.
             if (_r.DurationSeconds < _r.ActiveSeconds) _r.DurationSeconds = _r.ActiveSeconds;
             _r.Note = _note.Text.Trim();

@@ -96,9 +96,9 @@ namespace HuntMultiView
 
         public static void Save()
         {
-            // Write failures are ignored and Changed fires either way. The in-memory data stays
+            // A write failure reaches the caller and Changed does not fire. The in-memory data stays
             // current even when the disk copy does not.
-            try { JsonFile.Save(FileName, Data); } catch (Exception) { }
+            JsonFile.Save(FileName, Data);
             if (Changed != null) Changed();
         }
 

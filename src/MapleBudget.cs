@@ -70,7 +70,8 @@ namespace HuntMultiView
 
         public static void Save()
         {
-            try { JsonFile.Save(FileName, Data); } catch (Exception) { }
+            // A write failure reaches the caller and Changed does not fire.
+            JsonFile.Save(FileName, Data);
             if (Changed != null) Changed();
         }
 

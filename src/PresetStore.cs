@@ -1,8 +1,8 @@
 /*
  * Keeps the user's presets as one JSON list in a per-user application data folder. LoadAll returns
  * an empty list when the file is missing or can't be read. Upsert and Delete each load the whole
- * file, change the list and write it all back through SaveAll, and nothing is cached between
- * calls.
+ * file (throwing when it can't be read), change the list and write it all back through SaveAll,
+ * and nothing is cached between calls.
  */
 using System;
 using System.Collections.Generic;
@@ -27,7 +27,7 @@ namespace HuntMultiView
 
         public string PathName { get { return _path; } }
 
-        public List<Preset> LoadAll()
+        public List<Preset> LoadAll(bool rethrow = false)
         {
             try
             {
@@ -48,8 +48,9 @@ namespace HuntMultiView
             }
             catch
             {
-                // Any read or parse error yields an empty list, so an Upsert after such an error
-                // writes a file holding only the new preset.
+                // A read or parse error yields an empty list for display; Upsert and Delete ask
+                // for the error instead, so they never write that empty list over the file.
+                if (rethrow) throw;
                 return new List<Preset>();
             }
         }
@@ -82,7 +83,7 @@ namespace HuntMultiView
 
         public void Upsert(Preset preset)
         {
-            var items = LoadAll();
+            var items = LoadAll(true);
             // Names match ignoring case under the current culture, so "Alpha" replaces an existing
             // "alpha"; only the first match is replaced.
             int idx = items.FindIndex(delegate(Preset x) { return String.Equals(x.Name, preset.Name, StringComparison.CurrentCultureIgnoreCase); });
@@ -92,7 +93,7 @@ namespace HuntMultiView
 
         public void Delete(string name)
         {
-            var items = LoadAll();
+            var items = LoadAll(true);
             // Removes every preset whose name matches in this way, not just the first.
             items.RemoveAll(delegate(Preset x) { return String.Equals(x.Name, name, StringComparison.CurrentCultureIgnoreCase); });
             SaveAll(items);

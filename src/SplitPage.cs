@@ -173,6 +173,8 @@ namespace HuntMultiView
             Ui.Select(_equal, !_isCustom);
             Ui.Select(_custom, _isCustom);
 
+            // Disposing each old label and input frees its handle and takes it out of the row.
+            for (int i = _ratios.Controls.Count - 1; i >= 0; i--) _ratios.Controls[i].Dispose();
             _ratios.Controls.Clear();
             _ratioInputs.Clear();
             // Equal mode has no inputs, so the ratio row stays empty.

@@ -40,6 +40,10 @@ namespace HuntMultiView.Tests
             MapleStore.Data.PriceOverrides["스우|hard"] = 60000000;
             MapleStore.Data.PriceOverrides["루시드|hard"] = 0;
             Assert.Equal(60000000 / 2 + 59700000 / 6, MapleStore.BossIncome("W2026-12-10", "A", false));
+
+            // Saving the plan when the data file can't be written reports the failure.
+            Directory.CreateDirectory(Path.Combine(TestHome.AppFolder, "maple_data.json.tmp"));
+            Assert.ThrowsAny<Exception>(() => MapleStore.Save());
         }
 
         [Fact]
@@ -67,6 +71,14 @@ namespace HuntMultiView.Tests
             HuntStore.Remove(HuntStore.Data.Records[0].Id);
             Assert.Equal(3, HuntStore.Data.Records.Count);
 
+            // A write that fails (a folder stands where the temporary file goes) reaches the
+            // caller, and listeners are not told of a change the disk never got.
+            Directory.CreateDirectory(Path.Combine(TestHome.AppFolder, "hunt_records.json.tmp"));
+            HuntStore.Changed += count;
+            try { Assert.ThrowsAny<Exception>(() => HuntStore.Add(new HuntRecord { Date = "2026-12-09" })); }
+            finally { HuntStore.Changed -= count; }
+            Assert.Equal(4, changes);
+
             TestHome.Reset();
             File.WriteAllText(Path.Combine(TestHome.AppFolder, "hunt_records.json"),
                 "{\"Records\":null,\"Settings\":{\"LiveExpSeconds\":2,\"IdleSeconds\":0,\"SlotCharacters\":null}}");
@@ -74,6 +86,27 @@ namespace HuntMultiView.Tests
             Assert.Equal(15, HuntStore.Data.Settings.LiveExpSeconds);
             Assert.Equal(20, HuntStore.Data.Settings.IdleSeconds);
             Assert.Equal("Main", HuntStore.SlotCharacter(1, "Main"));
+        }
+
+        [Fact]
+        public void CalendarListsTheSelectedDayInTheSameMonthAYearAway()
+        {
+            DateTime today = KoreanTime.ParseDate(KoreanTime.Today);
+            HuntStore.Add(new HuntRecord { Date = KoreanTime.Today, Character = "Alpha", Meso = 10 });
+            HuntStore.Add(new HuntRecord { Date = today.AddYears(-1).ToString("yyyy-MM-dd"), Character = "Alpha", Meso = 20 });
+            using (var page = new HuntCalendarPage())
+            using (var form = new System.Windows.Forms.Form())
+            {
+                form.Controls.Add(page);
+                form.Show();
+                page.RefreshAll();
+                var list = ReplicaTests.All(page).OfType<System.Windows.Forms.ListView>().Single();
+                Assert.Equal(HuntFormat.Korean(10), list.Items.Cast<System.Windows.Forms.ListViewItem>().Single().SubItems[2].Text);
+                var back = ReplicaTests.All(page).OfType<System.Windows.Forms.Button>().Single(b => b.Text == "◀ 이전 달");
+                for (int i = 0; i < 12; i++) back.PerformClick();
+                // Today stays selected: its record is listed, not the one of the month on screen.
+                Assert.Equal(HuntFormat.Korean(10), list.Items.Cast<System.Windows.Forms.ListViewItem>().Single().SubItems[2].Text);
+            }
         }
 
         [Fact]

@@ -25,6 +25,7 @@ namespace HuntMultiView.Tests
         public static void Reset()
         {
             foreach (string f in Directory.GetFiles(AppFolder)) File.Delete(f);
+            foreach (string d in Directory.GetDirectories(AppFolder)) Directory.Delete(d, true);
             Forget(typeof(HuntStore), "_file");
             Forget(typeof(MapleStore), "_file");
             Forget(typeof(GlyphBook), "_votes");

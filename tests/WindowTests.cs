@@ -72,6 +72,12 @@ namespace HuntMultiView.Tests
 
             store.Delete("HUNT");
             Assert.Equal(new[] { "Other" }, store.LoadAll().Select(p => p.Name).ToArray());
+
+            // A file that can't be read is left as it is rather than replaced by the new preset.
+            System.IO.File.WriteAllText(store.PathName, "[{\"Name\":\"Other\"");
+            Assert.ThrowsAny<Exception>(() => store.Upsert(new Preset { Name = "New" }));
+            Assert.ThrowsAny<Exception>(() => store.Delete("Other"));
+            Assert.Equal("[{\"Name\":\"Other\"", System.IO.File.ReadAllText(store.PathName));
         }
 
         [Fact]
