@@ -322,10 +322,10 @@ namespace HuntMultiView
                 BossDef d = BossCatalog.Find(p.Boss);
                 return d != null && !d.Monthly;
             });
-            // The warning appears once more than 12 weekly bosses are planned, the per-character
-            // sale limit the message states.
-            string warn = weeklyTotal > 12
-                ? "     주간 결정석은 캐릭터당 " + 12 + "개까지 팔 수 있습니다"
+            // The warning appears once more than WeeklyLimitPerCharacter weekly bosses are planned,
+            // the per-character sale limit the message states.
+            string warn = weeklyTotal > BossCatalog.WeeklyLimitPerCharacter
+                ? "     주간 결정석은 캐릭터당 " + BossCatalog.WeeklyLimitPerCharacter + "개까지 팔 수 있습니다"
                 : string.Empty;
             _charHead.Text = name + "     주간 " + clearedWeekly + " / " + weeklyTotal +
                 "     이번 주 " + HuntFormat.Meso(MapleStore.BossIncome(WeekKey, name, false)) + warn;
@@ -341,9 +341,9 @@ namespace HuntMultiView
             // Edits the stored clear list for the period that fits the boss, the month's list for
             // monthly bosses; removing first and adding back only when checked keeps a key from
             // being listed twice.
-            List<string> weekly = MapleStore.ClearsFor(def.Monthly ? MonthKey : WeekKey, Selected);
-            weekly.Remove(def.Key);
-            if (e.Item.Checked) weekly.Add(def.Key);
+            List<string> clears = MapleStore.ClearsFor(def.Monthly ? MonthKey : WeekKey, Selected);
+            clears.Remove(def.Key);
+            if (e.Item.Checked) clears.Add(def.Key);
             MapleStore.Save();
         }
 
@@ -472,7 +472,7 @@ namespace HuntMultiView
             // among the combo's items.
             _grid.DataError += (s, a) => { a.ThrowException = false; };
 
-            Label hint = Ui.Text("잡는 보스와 난이도를 체크하고 파티 인원을 고르세요. 가격은 패치 때 바뀌면 직접 고칠 수 있습니다. 주간 결정석은 캐릭터당 " + 12 + "개까지 팔 수 있습니다.", 9f, false, AppTheme.Muted);
+            Label hint = Ui.Text("잡는 보스와 난이도를 체크하고 파티 인원을 고르세요. 가격은 패치 때 바뀌면 직접 고칠 수 있습니다. 주간 결정석은 캐릭터당 " + BossCatalog.WeeklyLimitPerCharacter + "개까지 팔 수 있습니다.", 9f, false, AppTheme.Muted);
             hint.Dock = DockStyle.Top;
             hint.AutoSize = false;
             hint.Height = AppTheme.Px(44);

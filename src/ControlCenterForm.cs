@@ -28,14 +28,15 @@ namespace HuntMultiView
         /// layoutLabels and _layoutButtons, and _layoutButtons is sized by MainSlots, so adding a
         /// mode here also needs that array to grow.
         /// </summary>
-        private static readonly int[] Layouts = { 1, 2, 4, 14 };
+        private static readonly int[] Layouts =
+            { LayoutModes.Single, LayoutModes.Dual, LayoutModes.Grid, LayoutModes.HorizontalRow };
         private readonly MultiViewForm _host;
         private readonly Label _connections;
         private readonly Button _side;
         private readonly Button _labels;
         private readonly Label[] _names = new Label[MainSlots];
         private readonly Label[] _details = new Label[MainSlots];
-        private readonly Label[] _auto = new Label[MainSlots];
+        private readonly Label[] _huntStates = new Label[MainSlots];
         private readonly Panel[] _stripes = new Panel[MainSlots];
         private readonly Button[] _layoutButtons = new Button[MainSlots];
         /// <summary>
@@ -265,10 +266,10 @@ namespace HuntMultiView
             source.Controls.Add(_details[slot], 0, 1);
             row.Controls.Add(source, 2, 0);
 
-            _auto[slot] = NewText("사냥 대기", 9F, FontStyle.Bold, AppTheme.Muted);
-            _auto[slot].Name = "HuntState" + slot;
-            _auto[slot].TextAlign = ContentAlignment.MiddleCenter;
-            row.Controls.Add(_auto[slot], 3, 0);
+            _huntStates[slot] = NewText("사냥 대기", 9F, FontStyle.Bold, AppTheme.Muted);
+            _huntStates[slot].Name = "HuntState" + slot;
+            _huntStates[slot].TextAlign = ContentAlignment.MiddleCenter;
+            row.Controls.Add(_huntStates[slot], 3, 0);
 
             // The delegates capture the slot parameter, so each row's buttons always act on their
             // own slot.
@@ -321,7 +322,7 @@ namespace HuntMultiView
             ClearOptions();
             // The state is read once, when the menu opens; each toggle sends the negation of that
             // captured value, so a click sets the opposite of what the menu showed.
-            SlotState state = _host.GetSlotsSnapshot()[slot];
+            SlotState state = _host.GetSlots()[slot];
             AddOption("손 색상 선택…", state.CursorColorEnabled, delegate { _host.ChooseCursorColor(slot); });
             AddOption("타이머 사용", state.HuntEnabled, delegate { _host.SetHuntEnabled(slot, !state.HuntEnabled); });
             AddOption("룬 알림", state.RuneAlertEnabled, delegate { _host.SetRuneAlertEnabled(slot, !state.RuneAlertEnabled); });
@@ -393,7 +394,7 @@ namespace HuntMultiView
             // Restarting before the work means the throttle measures from the start of this
             // refresh.
             _lastRefresh.Restart();
-            SlotState[] slots = _host.GetSlotsSnapshot();
+            SlotState[] slots = _host.GetSlots();
             int connected = 0;
             for (int index = 0; index < MainSlots; index++)
             {
@@ -418,9 +419,9 @@ namespace HuntMultiView
                 // The session may be null, and then the slot shows as waiting.
                 var session = _host.GetHuntSession(index);
                 bool running = session != null && session.Running;
-                SetText(_auto[index], running ? "사냥 중 " + HuntFormat.Duration(session.Elapsed) : "사냥 대기");
-                Color autoForeground = running ? AppTheme.Accent2 : AppTheme.Muted;
-                if (_auto[index].ForeColor != autoForeground) _auto[index].ForeColor = autoForeground;
+                SetText(_huntStates[index], running ? "사냥 중 " + HuntFormat.Duration(session.Elapsed) : "사냥 대기");
+                Color huntStateColor = running ? AppTheme.Accent2 : AppTheme.Muted;
+                if (_huntStates[index].ForeColor != huntStateColor) _huntStates[index].ForeColor = huntStateColor;
                 Color stripe = hasSource ? AppTheme.Accent : AppTheme.Border;
                 if (_stripes[index].BackColor != stripe) _stripes[index].BackColor = stripe;
             }

@@ -63,7 +63,8 @@ namespace HuntMultiView
 
         /// <summary>
         /// Letterbox keeps the aspect ratio, Cover crops the source to fill the cell, and Stretch
-        /// distorts it to fill. The side pane also accepts 3, a full-height fill.
+        /// distorts it to fill. The side pane also accepts SideSourceGeometry.FillHeight, a
+        /// full-height fill.
         /// </summary>
         internal const int FillLetterbox = 0;
         internal const int FillCover = 1;
@@ -136,7 +137,7 @@ namespace HuntMultiView
         /// builds the per-slot commands for it.
         /// </summary>
         private int _contextSlot;
-        private int _layoutMode = 1;
+        private int _layoutMode = LayoutModes.Single;
         private bool _layoutLocked;
         private bool _clickThrough;
         /// <summary>
@@ -924,7 +925,7 @@ namespace HuntMultiView
                 CreateParams cp = base.CreateParams;
                 // When click-through is on, the same extended-style bit that
                 // ApplyClickThroughStyle sets is added here, so a recreated handle keeps it.
-                if (_clickThrough) cp.ExStyle |= 0x20;
+                if (_clickThrough) cp.ExStyle |= NativeMethods.WS_EX_TRANSPARENT;
                 return cp;
             }
         }
@@ -954,7 +955,7 @@ namespace HuntMultiView
         /// <summary>
         /// Returns the live array, so callers see later slot replacements and edits.
         /// </summary>
-        internal SlotState[] GetSlotsSnapshot() { return _slots; }
+        internal SlotState[] GetSlots() { return _slots; }
         internal Rectangle[] GetSlotRectsSnapshot() { return GetSlotRects(); }
 
         /// <summary>
@@ -972,7 +973,7 @@ namespace HuntMultiView
             BackColor = Color.Black;
             ForeColor = Color.White;
             ClientSize = new Size(1334, 540);
-            MinimumSize = new Size(360, 180);
+            MinimumSize = BaseMinimumSize;
             TopMost = true;
             // The form paints only a black background and optional dividers; the game images are
             // DWM thumbnails composed over it.
@@ -1252,10 +1253,10 @@ namespace HuntMultiView
             through.Checked = _clickThrough;
             through.Click += delegate { ToggleClickThrough(); };
             _trayMenu.Items.Add(through);
-            ToolStripMenuItem lock1 = new ToolStripMenuItem("위치/크기 잠금");
-            lock1.Checked = _layoutLocked;
-            lock1.Click += delegate { ToggleLayoutLock(); };
-            _trayMenu.Items.Add(lock1);
+            ToolStripMenuItem lockItem = new ToolStripMenuItem("위치/크기 잠금");
+            lockItem.Checked = _layoutLocked;
+            lockItem.Click += delegate { ToggleLayoutLock(); };
+            _trayMenu.Items.Add(lockItem);
             ToolStripMenuItem settings = new ToolStripMenuItem("컨트롤 센터");
             settings.Click += delegate { BringBack(); ShowControlCenter(); };
             _trayMenu.Items.Add(settings);
@@ -1963,8 +1964,8 @@ namespace HuntMultiView
             }
             side.DropDownItems.Add(sideSource);
             ToolStripMenuItem sideFill = new ToolStripMenuItem("SIDE 화면맞춤");
-            AddSideCheckedItem(sideFill, "세로 채움 · 웹툰", _sideFillMode == 3,
-                delegate { SetSideFillMode(3); });
+            AddSideCheckedItem(sideFill, "세로 채움 · 웹툰", _sideFillMode == SideSourceGeometry.FillHeight,
+                delegate { SetSideFillMode(SideSourceGeometry.FillHeight); });
             AddSideCheckedItem(sideFill, "FIT · 비율 유지", _sideFillMode == FillLetterbox,
                 delegate { SetSideFillMode(FillLetterbox); });
             AddSideCheckedItem(sideFill, "CROP · 잘라서 채우기", _sideFillMode == FillCover,
@@ -1978,14 +1979,14 @@ namespace HuntMultiView
             side.DropDownItems.Add(sidePosition);
             _menu.Items.Add(side);
 
-            ToolStripMenuItem reset4 = new ToolStripMenuItem("초기화");
+            ToolStripMenuItem resetMenu = new ToolStripMenuItem("초기화");
             ToolStripMenuItem resetRatios = new ToolStripMenuItem("비율 초기화");
             resetRatios.Click += delegate { ResetRatios(); };
-            reset4.DropDownItems.Add(resetRatios);
+            resetMenu.DropDownItems.Add(resetRatios);
             ToolStripMenuItem resetAll = new ToolStripMenuItem("전체 기본값 복원");
             resetAll.Click += delegate { ResetAllDefaults(); };
-            reset4.DropDownItems.Add(resetAll);
-            _menu.Items.Add(reset4);
+            resetMenu.DropDownItems.Add(resetAll);
+            _menu.Items.Add(resetMenu);
             ToolStripMenuItem fitWindow = new ToolStripMenuItem("창 크기를 원본 비율에 맞추기");
             fitWindow.Click += delegate { FitWindowToSources(); };
             _menu.Items.Add(fitWindow);
@@ -2078,12 +2079,11 @@ namespace HuntMultiView
         /// </summary>
         private void AddOpacityItem(ToolStripMenuItem parent, string text, double value)
         {
-            double captured = value;
             ToolStripMenuItem item = new ToolStripMenuItem(text);
             item.Checked = Math.Abs(Opacity - value) < 0.015;
             // Click-through styling is reapplied after an opacity change so the window keeps
             // letting clicks pass through.
-            item.Click += delegate { Opacity = captured; if (_clickThrough) ApplyClickThroughStyle(); SyncHud(); };
+            item.Click += delegate { Opacity = value; if (_clickThrough) ApplyClickThroughStyle(); SyncHud(); };
             parent.DropDownItems.Add(item);
         }
 
@@ -2486,7 +2486,7 @@ namespace HuntMultiView
         /// </summary>
         internal void SetSideFillMode(int mode)
         {
-            if (mode != FillLetterbox && mode != FillCover && mode != FillStretch && mode != 3) return;
+            if (mode != FillLetterbox && mode != FillCover && mode != FillStretch && mode != SideSourceGeometry.FillHeight) return;
             _sideFillMode = mode;
             RememberSideProfile();
             UpdateAllThumbnails(); Invalidate(); SyncHud();
@@ -2675,7 +2675,7 @@ namespace HuntMultiView
                 if (fill == FillLetterbox)
                     render = UsesSourceAspectSizing && _sourceLayout.Matches(ClientSize) && (slot != SideIndex || _sourceLayout.FitSide)
                         ? dest : Geometry.Fit(dest, cropSize);
-                else if (slot == SideIndex && fill == 3)
+                else if (slot == SideIndex && fill == SideSourceGeometry.FillHeight)
                 {
                     // Full-height fill for the side lets SideSourceGeometry choose both the
                     // destination and a horizontally trimmed source rectangle.
@@ -2971,11 +2971,11 @@ namespace HuntMultiView
         {
             Rectangle screen = RectangleToScreen(clientRect);
             using (Region uncovered = new Region(screen))
-            using (Matrix unused = new Matrix())
+            using (Matrix identity = new Matrix())
             {
                 // Subtracting every monitor leaves nothing only when the area is fully on screen.
                 foreach (Screen monitor in Screen.AllScreens) uncovered.Exclude(monitor.Bounds);
-                if (uncovered.GetRegionScans(unused).Length != 0) return false;
+                if (uncovered.GetRegionScans(identity).Length != 0) return false;
             }
             // GW_HWNDPREV walks upwards through the z-order, towards windows drawn above this one.
             IntPtr window = NativeMethods.GetWindow(Handle, NativeMethods.GW_HWNDPREV);
@@ -3177,7 +3177,7 @@ namespace HuntMultiView
             p.SideEnabledMode = _sideEnabled ? 1 : 2;
             p.SideOnLeft = _sideOnLeft ? 1 : 0;
             p.SideSplitMilli = (int)Math.Round(_sideSplit * 1000f);
-            p.SideAspectMode = _sideFillMode == 3 ? 4
+            p.SideAspectMode = _sideFillMode == SideSourceGeometry.FillHeight ? 4
                 : _sideFillMode == FillStretch ? 2
                 : _sideFillMode == FillCover ? 3
                 : 1;
@@ -3258,8 +3258,8 @@ namespace HuntMultiView
                     _row4Weights[1] = Math.Max(0.05f, p.Row4Weight1 / scale);
                     _row4Weights[2] = Math.Max(0.05f, p.Row4Weight2 / scale);
                     _row4Weights[3] = Math.Max(0.05f, p.Row4Weight3 / scale);
-                    float normalized = _row4Weights.Sum();
-                    for (int i = 0; i < 4; i++) _row4Weights[i] /= normalized;
+                    float total = _row4Weights.Sum();
+                    for (int i = 0; i < 4; i++) _row4Weights[i] /= total;
                 }
                 else for (int i = 0; i < 4; i++) _row4Weights[i] = 0.25f;
                 _fillMode = p.FillMode;
@@ -3274,7 +3274,7 @@ namespace HuntMultiView
                     _sideMirrorTarget = p.SideMirrorTarget >= 0 && p.SideMirrorTarget < 4 ? p.SideMirrorTarget : 0;
                 } else {
                     _sideEnabled = false; _sideOnLeft = false; _sideSplit = DefaultSideSplit;
-                    _sideFillMode = 0; _sideSourceMode = 0; _sideMirrorTarget = 0;
+                    _sideFillMode = FillLetterbox; _sideSourceMode = SideIndependent; _sideMirrorTarget = 0;
                 }
                 _restoreTopMostAfterMedia = false;
                 TopMost = p.TopMost;
@@ -3894,12 +3894,12 @@ namespace HuntMultiView
             });
             AddSideSubmenu("비율", delegate(ToolStripItemCollection items)
             {
-                AddSideMenuItem(items, "세로 채움 · 웹툰", delegate { SetSideFillMode(3); });
+                AddSideMenuItem(items, "세로 채움 · 웹툰", delegate { SetSideFillMode(SideSourceGeometry.FillHeight); });
                 AddSideMenuItem(items, "FIT · 전체 / 비율 유지", delegate { SetSideFillMode(FillLetterbox); });
                 AddSideMenuItem(items, "CROP · 잘라서 채우기", delegate { SetSideFillMode(FillCover); });
                 AddSideMenuItem(items, "FILL · 늘여서 채우기", delegate { SetSideFillMode(FillStretch); });
             });
-            AddSideCommand("세로", "선택 영역의 높이를 끝까지 채움. 가로가 넘치면 좌우를 자릅니다.", delegate { SetSideFillMode(3); });
+            AddSideCommand("세로", "선택 영역의 높이를 끝까지 채움. 가로가 넘치면 좌우를 자릅니다.", delegate { SetSideFillMode(SideSourceGeometry.FillHeight); });
             AddSideCommand("원본", "원본 창에서 스크롤·재생 조작", OpenSideOriginal);
             AddSideCommand("저장", "웹툰·영상 설정을 포함한 현재 구성을 프리셋에 저장", SaveCurrentPreset);
             AddSideCommand("접기", "연결과 폭을 유지한 채 접기", delegate { SetSideEnabled(false); });
@@ -3996,12 +3996,10 @@ namespace HuntMultiView
             }
             _sideBar.Visible = wide;
             _sideCompactBar.Visible = visible && !wide;
-            ToolStripButton video = _videoButton;
             bool selected = _sideSourceMode == SideIndependent && _sideMediaMode == 0;
-            _videoCommand.Checked = selected; video.Checked = selected;
-            ToolStripButton webtoon = _webtoonButton;
+            _videoCommand.Checked = selected; _videoButton.Checked = selected;
             selected = _sideSourceMode == SideIndependent && _sideMediaMode == 1;
-            _webtoonCommand.Checked = selected; webtoon.Checked = selected;
+            _webtoonCommand.Checked = selected; _webtoonButton.Checked = selected;
             _sideRestore.Visible = _focusedSlot < 0 && !_sideEnabled && _sideWasOpened;
             if (_sideRestore.Visible)
             {
@@ -4057,7 +4055,7 @@ namespace HuntMultiView
         {
             SideMediaProfile profile = (saved ?? SideMediaProfile.Default(_sideMediaMode)).Copy();
             _sideSplit = profile.MainWidthMilli > 0 ? ClampRatio(profile.MainWidthMilli / 1000f) : DefaultSideSplit;
-            _sideFillMode = profile.FillMode >= 0 && profile.FillMode <= 3 ? profile.FillMode : 0;
+            _sideFillMode = profile.FillMode >= 0 && profile.FillMode <= SideSourceGeometry.FillHeight ? profile.FillMode : FillLetterbox;
             _sideNormalizedCrop = profile.Crop;
             _slots[SideIndex] = new SlotState(SideIndex) { Source = profile.Source, Match = profile.Match };
             if (_sideEnabled) RestoreSideSource();
@@ -4133,7 +4131,7 @@ namespace HuntMultiView
             CancelSideCrop();
             _sideNormalizedCrop = null;
             _slots[SideIndex].Crop = null;
-            _sideFillMode = 0;
+            _sideFillMode = FillLetterbox;
             RememberSideProfile();
             UpdateAllThumbnails(); SyncHud();
         }
@@ -4202,7 +4200,7 @@ namespace HuntMultiView
                 side.Crop = region;
                 _sideNormalizedCrop = RegionSpec.FromRectangle(region, new Rectangle(Point.Empty, selectedFrame.Size));
                 // Webtoon crops fill the height; other crops fit by default.
-                _sideFillMode = _sideMediaMode == 1 || _sideFillMode == 3 ? 3 : 0;
+                _sideFillMode = _sideMediaMode == 1 || _sideFillMode == SideSourceGeometry.FillHeight ? SideSourceGeometry.FillHeight : FillLetterbox;
                 RememberSideProfile();
                 UpdateAllThumbnails();
             }
@@ -4259,8 +4257,8 @@ namespace HuntMultiView
                 || (p.SideWebtoonProfile != null && p.SideWebtoonProfile.Match != null)));
             _sideProfiles[0] = (p.SideVideoProfile ?? SideMediaProfile.Default(0)).Copy();
             _sideProfiles[1] = (p.SideWebtoonProfile ?? SideMediaProfile.Default(1)).Copy();
-            if (p.SchemaVersion < 8 && _sideProfiles[1].FillMode == 0)
-                _sideProfiles[1].FillMode = 3;
+            if (p.SchemaVersion < 8 && _sideProfiles[1].FillMode == FillLetterbox)
+                _sideProfiles[1].FillMode = SideSourceGeometry.FillHeight;
             _sideNormalizedCrop = null;
             if (_sideSourceMode == SideIndependent)
             {

@@ -405,7 +405,7 @@ namespace HuntMultiView
 
             // Starting and ending need a capture source on the host's slot; re-reading the start
             // values only needs a running hunt.
-            bool source = _host.GetSlotsSnapshot()[_slot].HasSource;
+            bool source = _host.GetSlots()[_slot].HasSource;
             _start.Enabled = !s.Busy && source;
             _start.Text = s.Running ? "다시 시작" : "사냥 시작";
             _end.Enabled = !s.Busy && s.Running && source;
@@ -590,13 +590,12 @@ namespace HuntMultiView
             var quick = Ui.Row();
             foreach (long amount in new long[] { 10000000L, 100000000L, 1000000000L })
             {
-                long inc = amount;
                 // Each quick button adds its own amount (10,000,000, 100,000,000 or 1,000,000,000)
                 // to the currently parsed meso and writes the total back as text.
-                quick.Controls.Add(Ui.Button("+" + HuntFormat.Korean(inc), false, delegate
+                quick.Controls.Add(Ui.Button("+" + HuntFormat.Korean(amount), false, delegate
                 {
                     long cur; HuntReader.ParseMoney(_meso.Text, out cur);
-                    _meso.Text = HuntFormat.Korean(cur + inc);
+                    _meso.Text = HuntFormat.Korean(cur + amount);
                 }));
             }
             body.Controls.Add(quick);
@@ -646,7 +645,7 @@ namespace HuntMultiView
             { _error.Text = "경험치는 12.345 처럼 입력해 주세요."; return; }
             Meso = ms.Length > 0 ? (long?)meso : null;
             Fragments = fs.Length > 0 ? (long?)frag : null;
-            ExpMilli = es.Length > 0 ? (int?)(int)Math.Round(exp * 1000.0) : null;
+            ExpMilli = es.Length > 0 ? (int?)Math.Round(exp * 1000.0) : null;
             // Setting DialogResult closes the modal dialog, so the caller reads the fields only
             // after all three parsed.
             DialogResult = DialogResult.OK;

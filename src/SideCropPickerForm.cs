@@ -199,8 +199,8 @@ namespace HuntMultiView
                 _snapshotSize = snapshot.Size;
                 var all = new Rectangle(Point.Empty, _frame.Size);
                 // A null initial region means the whole frame.
-                var current1 = _initial == null ? all : _initial.ToRectangle(all);
-                _canvas = new RegionCanvas(snapshot, SideSourceGeometry.SelectionOnPreview(current1, _frame.Size, snapshot.Size), true);
+                var initialRegion = _initial == null ? all : _initial.ToRectangle(all);
+                _canvas = new RegionCanvas(snapshot, SideSourceGeometry.SelectionOnPreview(initialRegion, _frame.Size, snapshot.Size), true);
                 // The canvas now owns the bitmap; clearing the local keeps finally from disposing
                 // it.
                 snapshot = null;

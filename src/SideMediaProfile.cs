@@ -14,7 +14,8 @@ namespace HuntMultiView {
         [ScriptIgnore]
         public WindowInfo Source { get; set; }
         public static SideMediaProfile Default(int mode) {
-            return new SideMediaProfile { MainWidthMilli = mode == 1 ? 680 : 720, FillMode = mode == 1 ? 3 : 0 };
+            return new SideMediaProfile { MainWidthMilli = mode == 1 ? 680 : 720,
+                FillMode = mode == 1 ? SideSourceGeometry.FillHeight : MultiViewForm.FillLetterbox };
         }
         public SideMediaProfile Copy() {
             // Match and Crop get fresh objects, so edits to the copy leave the original alone,

@@ -82,15 +82,14 @@ namespace HuntMultiView
             // Quick-add buttons for 100 million, 1 billion and 10 billion meso.
             foreach (var add in new long[] { 100000000, 1000000000L, 10000000000L })
             {
-                var amo = add;
-                amount.Controls.Add(Ui.Button("+" + HuntFormat.Korean(amo), false, () =>
+                amount.Controls.Add(Ui.Button("+" + HuntFormat.Korean(add), false, () =>
                 {
                     long cur;
                     // Commas are removed first because the field may hold formatted text. The
                     // parsed amount plus the increment is written back in Korean units, which
                     // fires TextChanged.
                     HuntReader.ParseMoney(_price.Text.Replace(",", ""), out cur);
-                    _price.Text = HuntFormat.Korean(cur + amo);
+                    _price.Text = HuntFormat.Korean(cur + add);
                 }));
             }
             amount.Controls.Add(Ui.Button("지우기", false, () => _price.Text = ""));
