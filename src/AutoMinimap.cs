@@ -129,9 +129,9 @@ namespace HuntMultiView {
                 s.RenderRect.Width * 55 / 100, s.RenderRect.Height * 60 / 100);
             if (half.Width < 60 || half.Height < 40) return changed;
             Rectangle confirmedFrame = Rectangle.Empty;
-            using (Bitmap full_ = capture(half, true)) {
-                if (full_ == null) return changed;
-                var frames = HuntEngine.FindMinimapFrames(full_);
+            using (Bitmap picture = capture(half, true)) {
+                if (picture == null) return changed;
+                var frames = HuntEngine.FindMinimapFrames(picture);
                 for (int i = 0; i < frames.Count && confirmedFrame.IsEmpty; i++) {
                     // Frames are found in bitmap coordinates and shifted into render coordinates
                     // before the plausibility checks.
@@ -170,9 +170,9 @@ namespace HuntMultiView {
                 band = Geometry.AnalysisRegion(s.RenderRect, s.RenderSourceRect, game, loose);
             }
             if (band.Width < 8 || band.Height < 8) return false;
-            using (Bitmap t = capture(band, false)) {
-                if (t == null) return false;
-                using (Bitmap norm = MultiViewForm.NormalizeAnalysisFrame(t, s)) {
+            using (Bitmap picture = capture(band, false)) {
+                if (picture == null) return false;
+                using (Bitmap norm = MultiViewForm.NormalizeAnalysisFrame(picture, s)) {
                     return HuntEngine.ProbePlayerMarker(norm,
                         Geometry.AnalysisScale(s.RenderRect, s.RenderSourceRect, game.Size, false), out fit);
                 }

@@ -199,21 +199,21 @@ namespace HuntMultiView
             // Grey value per pixel: the darkest channel when the pixel is
             // low-saturation, otherwise 0.
             byte[] grey = new byte[w * h];
-            int t = 0;
-            int q = 0;
-            while (t < grey.Length)
+            int pixel = 0;
+            int offset = 0;
+            while (pixel < grey.Length)
             {
                 // Format32bppArgb is laid out in memory as B, G, R, A.
-                int b = pixels[q];
-                int g = pixels[q + 1];
-                int r = pixels[q + 2];
+                int b = pixels[offset];
+                int g = pixels[offset + 1];
+                int r = pixels[offset + 2];
                 int mn = Math.Min(r, Math.Min(g, b));
                 int mx = Math.Max(r, Math.Max(g, b));
                 // Grey = low saturation. 50/255 (~20%) keeps slightly tinted silver
                 // walls while still rejecting colored UI.
-                grey[t] = (mx - mn <= 50) ? (byte)mn : (byte)0;
-                t++;
-                q += 4;
+                grey[pixel] = (mx - mn <= 50) ? (byte)mn : (byte)0;
+                pixel++;
+                offset += 4;
             }
 
             // Several brightness levels, so both bright and dimmed frames are found.
@@ -222,7 +222,7 @@ namespace HuntMultiView
                 FramesAtLevel(grey, w, h, levels[li], candidates);
 
             // Biggest first: the minimap is the largest grey frame on screen.
-            candidates.Sort(delegate(Rectangle a, Rectangle b) { return ((long)b.Width * (long)b.Height).CompareTo((long)a.Width * (long)a.Height); });
+            candidates.Sort(delegate(Rectangle a, Rectangle b) { return ((long)b.Width * b.Height).CompareTo((long)a.Width * a.Height); });
             return candidates;
         }
 
@@ -828,24 +828,24 @@ namespace HuntMultiView
                 }
             }
 
-            // The array is used as a breadth-first queue: sp reads from the front and gn appends.
+            // The array is used as a breadth-first queue: head reads from the front and count appends.
             // Each pixel is marked 2 before it is pushed, so at most area entries are ever
             // written.
-            int[] stack = new int[area];
+            int[] queue = new int[area];
             List<PixelComponent> rawGroups = new List<PixelComponent>();
             for (int seed = 0; seed < mask.Length; seed++)
             {
                 if (mask[seed] != 1) continue;
-                int sp = 0;
-                int gn = 1;
-                stack[0] = seed;
+                int head = 0;
+                int count = 1;
+                queue[0] = seed;
                 mask[seed] = 2;
                 int minX = width, minY = height, maxX = 0, maxY = 0;
                 long sumX = 0, sumY = 0;
                 long sumR = 0, sumG = 0, sumB = 0;
-                while (sp < gn)
+                while (head < count)
                 {
-                    int pi = stack[sp++];
+                    int pi = queue[head++];
                     int px = pi % width;
                     int py = pi / width;
                     int pOff = py * rowStride + px * 4;
@@ -866,7 +866,7 @@ namespace HuntMultiView
                             if (xx == px && yy == py) continue;
                             if (xx < 0 || xx >= width) continue;
                             int ndi = yy * width + xx;
-                            if (mask[ndi] == 1) { mask[ndi] = 2; stack[gn++] = ndi; }
+                            if (mask[ndi] == 1) { mask[ndi] = 2; queue[count++] = ndi; }
                         }
                     }
                 }
@@ -875,7 +875,7 @@ namespace HuntMultiView
                 int groupHeight = maxY - minY + 1;
                 // Size gates run after the fill, so every pixel of a rejected blob is already
                 // marked visited and never seeds another group.
-                if (gn < minCount || gn > maxCount) continue;
+                if (count < minCount || count > maxCount) continue;
                 if (groupWidth > maxSide || groupHeight > maxSide) continue;
                 if (groupWidth < minSide || groupHeight < minSide) continue;
                 // Groups touching the bitmap edge are dropped because the crop may have cut them.
@@ -886,10 +886,10 @@ namespace HuntMultiView
                 group.Top = minY;
                 group.Right = maxX;
                 group.Bottom = maxY;
-                group.Count = gn;
+                group.Count = count;
                 // The center is the mean of member pixel coordinates, not the bounding-box middle.
-                group.CenterX = (float)((double)sumX / gn);
-                group.CenterY = (float)((double)sumY / gn);
+                group.CenterX = (float)((double)sumX / count);
+                group.CenterY = (float)((double)sumY / count);
                 group.SumR = sumR;
                 group.SumG = sumG;
                 group.SumB = sumB;

@@ -309,36 +309,32 @@ namespace HuntMultiView
         private static List<OcrLineBox> ReadLines(object result)
         {
             var lines = new List<OcrLineBox>();
-            object linesObj = Prop(result, "Lines");
-            var seq = linesObj as System.Collections.IEnumerable;
+            var seq = Prop(result, "Lines") as System.Collections.IEnumerable;
             if (seq == null) return lines;
             foreach (object line in seq)
             {
-                string lt = Convert.ToString(Prop(line, "Text"));
                 var lb = new OcrLineBox();
-                lb.Text = lt ?? string.Empty;
-                object wordsObj = Prop(line, "Words");
-                var words = wordsObj as System.Collections.IEnumerable;
+                lb.Text = Convert.ToString(Prop(line, "Text")) ?? string.Empty;
+                var words = Prop(line, "Words") as System.Collections.IEnumerable;
                 if (words != null)
                 {
                     foreach (object word in words)
                     {
                         object rect = Prop(word, "BoundingRect");
                         var wb = new OcrWordBox();
-                        string wt = Convert.ToString(Prop(word, "Text"));
-                        wb.Text = wt ?? string.Empty;
-                        RectangleF brc = RectangleF.Empty;
+                        wb.Text = Convert.ToString(Prop(word, "Text")) ?? string.Empty;
+                        RectangleF bounds = RectangleF.Empty;
                         // A word with no BoundingRect keeps RectangleF.Empty rather than failing
                         // the whole line.
                         if (rect != null)
                         {
-                            brc = new RectangleF(
+                            bounds = new RectangleF(
                                 Convert.ToSingle(Prop(rect, "X")),
                                 Convert.ToSingle(Prop(rect, "Y")),
                                 Convert.ToSingle(Prop(rect, "Width")),
                                 Convert.ToSingle(Prop(rect, "Height")));
                         }
-                        wb.Rect = brc;
+                        wb.Rect = bounds;
                         lb.Words.Add(wb);
                     }
                 }
@@ -491,20 +487,19 @@ namespace HuntMultiView
         // 칸을 잘라내고 칸 크기도 글씨에 맞춘 글리프
         public GlyphMask Tight(out Rectangle bounds)
         {
-            // a, b, c and d track the smallest x, smallest y, largest x and largest y with ink; c
-            // stays -1 when there is no ink, and then null is returned with empty bounds. For
-            // example, ink at (2,1) and (4,3) gives bounds (2,1,3,3) and a 3x3 mask.
-            int a = W, b = H, c = -1, d = -1;
+            // maxX stays -1 when there is no ink, and then null is returned with empty bounds.
+            // For example, ink at (2,1) and (4,3) gives bounds (2,1,3,3) and a 3x3 mask.
+            int minX = W, minY = H, maxX = -1, maxY = -1;
             for (int y = 0; y < H; y++)
                 for (int x = 0; x < W; x++)
                     if (B[y * W + x])
                     {
-                        if (x < a) a = x; if (x > c) c = x;
-                        if (y < b) b = y; if (y > d) d = y;
+                        if (x < minX) minX = x; if (x > maxX) maxX = x;
+                        if (y < minY) minY = y; if (y > maxY) maxY = y;
                     }
-            if (c < 0) { bounds = Rectangle.Empty; return null; }
-            bounds = Rectangle.FromLTRB(a, b, c + 1, d + 1);
-            return Crop(a, b, bounds.Width, bounds.Height);
+            if (maxX < 0) { bounds = Rectangle.Empty; return null; }
+            bounds = Rectangle.FromLTRB(minX, minY, maxX + 1, maxY + 1);
+            return Crop(minX, minY, bounds.Width, bounds.Height);
         }
         /// <summary>
         /// Draws each ink cell as a black square of scale pixels on white, with pad pixels of
@@ -542,7 +537,7 @@ namespace HuntMultiView
             // radius 2, a five-pixel window. Each of the two passes averages horizontally into a
             // new array and then vertically back into map. Near the borders only the pixels inside
             // the image are averaged, so n shrinks there.
-            int rr = Math.Max(1, scale / 3);
+            int radius = Math.Max(1, scale / 3);
             for (int pass = 0; pass < 2; pass++)
             {
                 float[] from = new float[map.Length];
@@ -550,7 +545,7 @@ namespace HuntMultiView
                     for (int xx = 0; xx < w; xx++)
                     {
                         float sum = 0f; int n = 0;
-                        for (int dk = -rr; dk <= rr; dk++)
+                        for (int dk = -radius; dk <= radius; dk++)
                         {
                             int j = xx + dk; if (j < 0 || j >= w) continue;
                             sum += map[yy * w + j]; n++;
@@ -561,7 +556,7 @@ namespace HuntMultiView
                     for (int xx = 0; xx < w; xx++)
                     {
                         float sum = 0f; int n = 0;
-                        for (int dk = -rr; dk <= rr; dk++)
+                        for (int dk = -radius; dk <= radius; dk++)
                         {
                             int k = yy + dk; if (k < 0 || k >= h) continue;
                             sum += from[k * w + xx]; n++;

@@ -123,28 +123,28 @@ namespace HuntMultiView
             {
                 if (eligible[start] == 0) continue;
                 // The scan is row-major and any connected pixel above would already have claimed
-                // this one, so the seed row is the blob's top edge. Only the bottom (runEnd) and
+                // this one, so the seed row is the blob's top edge. Only the bottom and
                 // the left and right edges need to grow.
-                int run = start / width, runEnd = run, runStart = start - run * width, runRight = runStart;
+                int top = start / width, bottom = top, left = start - top * width, right = left;
                 int pixelCount = 0, runCount = 0;
                 // Runs works as a queue: the loop reads entries while ClaimAdjacent keeps
                 // appending. A run joins a blob only by overlapping a run's columns on the row
                 // just above or below.
-                scan.ClaimRun(runStart, run, width, ref runCount);
+                scan.ClaimRun(left, top, width, ref runCount);
                 for (int r = 0; r < runCount; r++)
                 {
                     PixelRun current = scan.Runs[r];
                     pixelCount += current.Right - current.Left + 1;
-                    runStart = Math.Min(runStart, current.Left);
-                    runRight = Math.Max(runRight, current.Right);
-                    runEnd = Math.Max(runEnd, current.Y);
+                    left = Math.Min(left, current.Left);
+                    right = Math.Max(right, current.Right);
+                    bottom = Math.Max(bottom, current.Y);
                     if (current.Y > 0) scan.ClaimAdjacent(current, current.Y - 1, width, ref runCount);
                     if (current.Y + 1 < height) scan.ClaimAdjacent(current, current.Y + 1, width, ref runCount);
                 }
                 // Worked case: a blob 20 wide and 24 tall with 240 pixels has density 0.5 and
                 // width/height 0.83, so it passes if 24 lies within 0.55–2.0 of expectedHeight.
-                int candidateWidth = runRight - runStart + 1;
-                int candidateHeight = runEnd - run + 1;
+                int candidateWidth = right - left + 1;
+                int candidateHeight = bottom - top + 1;
                 double density = (double)pixelCount / (candidateWidth * candidateHeight);
                 if (pixelCount < 20 || candidateWidth < 5 || candidateHeight < 7 ||
                     candidateWidth > 96 || candidateHeight > 112 ||
@@ -160,14 +160,14 @@ namespace HuntMultiView
                 for (int i = 0; i < runCount; i++)
                 {
                     PixelRun current = scan.Runs[i];
-                    // row already subtracts runStart, so row + x lands at the cell for frame
-                    // column x. With the top at row 10, runStart 50 and width 20, a run on row 12
+                    // row already subtracts left, so row + x lands at the cell for frame
+                    // column x. With the top at row 10, left 50 and width 20, a run on row 12
                     // gives row = 40 − 50 = −10, and x = 50 maps to cell 40.
-                    int row = (current.Y - run) * candidateWidth - runStart;
+                    int row = (current.Y - top) * candidateWidth - left;
                     for (int x = current.Left; x <= current.Right; x++)
                         scan.CandidateMask[row + x] = true;
                 }
-                Rectangle bounds = new Rectangle(runStart, run, candidateWidth, candidateHeight);
+                Rectangle bounds = new Rectangle(left, top, candidateWidth, candidateHeight);
                 double confidence = Score(pixels, width, bounds, scan.CandidateMask);
                 // Blobs 12 pixels tall or less pass at a lower score.
                 double threshold = candidateHeight <= 12 ? 0.7 : 0.75;
@@ -177,9 +177,9 @@ namespace HuntMultiView
                     (confidence <= bestMatch.Confidence))
                     continue;
                 // The mask is copied because CandidateMask is overwritten by the next blob.
-                bool[] castMask = new bool[mapSize];
-                Array.Copy(scan.CandidateMask, castMask, mapSize);
-                bestMatch = new HandCursorMatch { Bounds = bounds, Confidence = confidence, Mask = castMask };
+                bool[] maskCopy = new bool[mapSize];
+                Array.Copy(scan.CandidateMask, maskCopy, mapSize);
+                bestMatch = new HandCursorMatch { Bounds = bounds, Confidence = confidence, Mask = maskCopy };
             }
             return bestMatch;
         }
@@ -195,7 +195,7 @@ namespace HuntMultiView
             double best = 0;
             foreach (Reference reference in References)
             {
-                int exact = 0, observed = 0, difference = 0;
+                int overlap = 0, union = 0, difference = 0;
                 for (int y = 0; y < reference.Height; y++) for (int x = 0; x < reference.Width; x++)
                 {
                     // Nearest-neighbour sampling at cell centres: a 30-wide blob against a 15-wide
@@ -207,9 +207,9 @@ namespace HuntMultiView
                     int offset = y * reference.Width + x;
                     bool sampleMatches = mask[sourceY * bounds.Width + sourceX];
                     bool referenceMatches = reference.Mask[offset];
-                    if (sampleMatches || referenceMatches) observed++;
+                    if (sampleMatches || referenceMatches) union++;
                     if (!sampleMatches || !referenceMatches) continue;
-                    exact++;
+                    overlap++;
                     // The frame buffer is B, G, R while reference Rgb is R, G, B, hence the
                     // swapped offsets.
                     int source = ((bounds.Y + sourceY) * width + bounds.X + sourceX) * 4;
@@ -217,9 +217,9 @@ namespace HuntMultiView
                     difference += Math.Abs(pixels[source + 1] - reference.Rgb[offset * 3 + 1]);
                     difference += Math.Abs(pixels[source] - reference.Rgb[offset * 3 + 2]);
                 }
-                if (exact == 0 || observed == 0) continue;
-                double coverage = (double)exact / observed;
-                double meanChange = difference / (3.0 * exact);
+                if (overlap == 0 || union == 0) continue;
+                double coverage = (double)overlap / union;
+                double meanChange = difference / (3.0 * overlap);
                 double coverageThreshold = bounds.Height <= 12 ? 0.74 : 0.79;
                 if (coverage < coverageThreshold || meanChange > 32) continue;
                 // For example, coverage 0.9 and meanChange 20 score 0.85; meanChange above 32
@@ -502,15 +502,15 @@ namespace HuntMultiView
                 double ratio = SourceRatio(sources, i);
                 _aspects[i] = ratio > 0 ? ratio : total;
             }
-            double verticalPair = _aspects[0] + _aspects[1];
-            double verticalRight = _aspects[2] + _aspects[3];
+            double topRow = _aspects[0] + _aspects[1];
+            double bottomRow = _aspects[2] + _aspects[3];
             // Mode 1 uses one view, mode 2 two side by side, mode 14 four side by side; other
             // modes use a 2x2 grid whose rows share width W. Grid height is W/(a0+a1) + W/(a2+a3);
             // four 16:9 sources give pairs of 3.556 and a MainRatio of 1.778.
-            if (mode == 1) MainRatio = _aspects[0];
-            else if (mode == 2) MainRatio = verticalPair;
-            else if (mode == 14) MainRatio = verticalPair + verticalRight;
-            else MainRatio = 1.0 / (1.0 / verticalPair + 1.0 / verticalRight);
+            if (mode == LayoutModes.Single) MainRatio = _aspects[0];
+            else if (mode == LayoutModes.Dual) MainRatio = topRow;
+            else if (mode == LayoutModes.HorizontalRow) MainRatio = topRow + bottomRow;
+            else MainRatio = 1.0 / (1.0 / topRow + 1.0 / bottomRow);
             // Slot 4 is the side source; 0 means its size is unknown.
             double desiredSideRatio = SourceRatio(sources, 4);
             FitSide = sideEnabled && sideFit && !fixedSideWidth && desiredSideRatio > 0;
@@ -560,10 +560,10 @@ namespace HuntMultiView
         internal void FillMainRects(Rectangle pane, Rectangle[] result)
         {
             for (int i = 0; i < 4; i++) result[i] = Rectangle.Empty;
-            if (_mode == 1) { result[0] = pane; return; }
-            if (_mode == 2 || _mode == 14)
+            if (_mode == LayoutModes.Single) { result[0] = pane; return; }
+            if (_mode == LayoutModes.Dual || _mode == LayoutModes.HorizontalRow)
             {
-                int count = _mode == 2 ? 2 : 4;
+                int count = _mode == LayoutModes.Dual ? 2 : 4;
                 double total = 0;
                 for (int i = 0; i < count; i++) total += _aspects[i];
                 double done = 0; int x = pane.Left;
@@ -579,20 +579,20 @@ namespace HuntMultiView
                 }
                 return;
             }
-            double leftDenominator = _aspects[0] + _aspects[1];
-            double rightDenominator = _aspects[2] + _aspects[3];
+            double topRowAspect = _aspects[0] + _aspects[1];
+            double bottomRowAspect = _aspects[2] + _aspects[3];
             // Rows share the pane width, so row heights vary as 1/(row aspect sum). The top row's
             // share therefore equals the bottom pair's sum over all four.
-            int divide = pane.Top + (int)Math.Round(pane.Height * rightDenominator /
-                (leftDenominator + rightDenominator));
+            int rowDivide = pane.Top + (int)Math.Round(pane.Height * bottomRowAspect /
+                (topRowAspect + bottomRowAspect));
             // Each row is divided on its own, so the vertical dividers of the two rows need not
             // line up.
-            int leftDivide = pane.Left + (int)Math.Round(pane.Width * _aspects[0] / leftDenominator);
-            int rightDivide = pane.Left + (int)Math.Round(pane.Width * _aspects[2] / rightDenominator);
-            result[0] = Rectangle.FromLTRB(pane.Left, pane.Top, leftDivide, divide);
-            result[1] = Rectangle.FromLTRB(leftDivide, pane.Top, pane.Right, divide);
-            result[2] = Rectangle.FromLTRB(pane.Left, divide, rightDivide, pane.Bottom);
-            result[3] = Rectangle.FromLTRB(rightDivide, divide, pane.Right, pane.Bottom);
+            int topDivide = pane.Left + (int)Math.Round(pane.Width * _aspects[0] / topRowAspect);
+            int bottomDivide = pane.Left + (int)Math.Round(pane.Width * _aspects[2] / bottomRowAspect);
+            result[0] = Rectangle.FromLTRB(pane.Left, pane.Top, topDivide, rowDivide);
+            result[1] = Rectangle.FromLTRB(topDivide, pane.Top, pane.Right, rowDivide);
+            result[2] = Rectangle.FromLTRB(pane.Left, rowDivide, bottomDivide, pane.Bottom);
+            result[3] = Rectangle.FromLTRB(bottomDivide, rowDivide, pane.Right, pane.Bottom);
         }
     }
 

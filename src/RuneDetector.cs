@@ -61,7 +61,7 @@ namespace HuntMultiView
                 {
                     return 0f;
                 }
-                float brightness = Math.Min(1f, (float)min / 235f);
+                float brightness = Math.Min(1f, min / 235f);
                 // The margin goes below zero when blue exceeds the smaller of red and green.
                 float margin = Math.Min(1f, (float)(min - b) / min);
                 float rg = 1f - Math.Min(1f, Math.Abs(r - g) / 90f);
@@ -79,7 +79,7 @@ namespace HuntMultiView
                 {
                     return 0f;
                 }
-                float brightness = Math.Min(1f, (float)b / 235f);
+                float brightness = Math.Min(1f, b / 235f);
                 float margin = Math.Min(1f, (float)(b - g) / b);
                 float rb = 1f - Math.Min(1f, Math.Abs(b - r) / 150f);
                 return brightness * 0.35f + margin * 0.45f + rb * 0.20f;
