@@ -189,24 +189,24 @@ namespace HuntMultiView {
                 }
             }
             Screen work = target ?? Screen.PrimaryScreen;
-            Rectangle area_ = work.WorkingArea;
-            if (bounds.Width > area_.Width) bounds.Width = area_.Width;
-            if (bounds.Height > area_.Height) bounds.Height = area_.Height;
+            Rectangle workingArea = work.WorkingArea;
+            if (bounds.Width > workingArea.Width) bounds.Width = workingArea.Width;
+            if (bounds.Height > workingArea.Height) bounds.Height = workingArea.Height;
             // If less than a 200x120 area is visible, or the whole window when it is smaller, the
             // window is centered on the chosen screen instead of being nudged; an 800x600 window
             // needs 24000 visible pixels.
             long minArea = Math.Min(bounds.Width, 200L) * Math.Min(bounds.Height, 120L);
             if (best < minArea) {
-                bounds.X = area_.X + (area_.Width - bounds.Width) / 2;
-                bounds.Y = area_.Y + (area_.Height - bounds.Height) / 2;
+                bounds.X = workingArea.X + (workingArea.Width - bounds.Width) / 2;
+                bounds.Y = workingArea.Y + (workingArea.Height - bounds.Height) / 2;
                 return bounds;
             }
             // Right and bottom are pulled in first and left and top after; since the size is
             // already capped to the working area, the window ends fully inside it.
-            if (bounds.Right > area_.Right) bounds.X = area_.Right - bounds.Width;
-            if (bounds.Bottom > area_.Bottom) bounds.Y = area_.Bottom - bounds.Height;
-            if (bounds.X < area_.X) bounds.X = area_.X;
-            if (bounds.Y < area_.Y) bounds.Y = area_.Y;
+            if (bounds.Right > workingArea.Right) bounds.X = workingArea.Right - bounds.Width;
+            if (bounds.Bottom > workingArea.Bottom) bounds.Y = workingArea.Bottom - bounds.Height;
+            if (bounds.X < workingArea.X) bounds.X = workingArea.X;
+            if (bounds.Y < workingArea.Y) bounds.Y = workingArea.Y;
             return bounds;
         }
     }

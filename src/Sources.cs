@@ -91,15 +91,15 @@ namespace HuntMultiView
                 texture = new Size(sourceSize.x, sourceSize.y);
 
             NativeMethods.RECT windowRect;
-            Size window1 = Size.Empty;
+            Size windowSize = Size.Empty;
             if (NativeMethods.GetWindowRect(window, out windowRect))
-                window1 = new Size(windowRect.Right - windowRect.Left, windowRect.Bottom - windowRect.Top);
+                windowSize = new Size(windowRect.Right - windowRect.Left, windowRect.Bottom - windowRect.Top);
 
             NativeMethods.RECT clientRect;
             Size client = Size.Empty;
             if (!NativeMethods.IsIconic(window) && NativeMethods.GetClientRect(window, out clientRect))
                 client = new Size(clientRect.Right - clientRect.Left, clientRect.Bottom - clientRect.Top);
-            return FromSizes(texture, window1, client);
+            return FromSizes(texture, windowSize, client);
         }
 
         /// <summary>

@@ -40,12 +40,11 @@ namespace HuntMultiView {
                 NativeMethods.GetClassName(hWnd, cls, cls.Capacity);
                 uint processId;
                 NativeMethods.GetWindowThreadProcessId(hWnd, out processId);
-                string processName = string.Empty;
                 result.Add(new WindowInfo {
                     Handle = hWnd,
                     Title = title,
                     ClassName = cls.ToString(),
-                    ProcessName = processName,
+                    ProcessName = string.Empty,
                     ProcessId = (int)processId,
                 });
                 return true;
