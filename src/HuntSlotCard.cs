@@ -47,11 +47,6 @@ namespace HuntMultiView
         /// images are rebuilt only when the Start or End reading object changes.
         /// </summary>
         HuntReading _shown;
-        /// <summary>
-        /// The result image on the clipboard. It stays alive there, because Mono's X11 clipboard
-        /// converts it only when a program asks for it; the card's next copy frees it.
-        /// </summary>
-        Bitmap _copied;
 
         public HuntSlotCard(MultiViewForm host, int slot)
         {
@@ -473,8 +468,8 @@ namespace HuntMultiView
                 pairs);
             // A clipboard failure is reported in the status line instead of being thrown, and
             // UpdateView shows either message.
-            try { Clipboard.SetImage(bmp); if (_copied != null) _copied.Dispose(); _copied = bmp; s.Status = "결과 이미지를 복사했습니다. Ctrl+V로 붙여 넣으세요."; }
-            catch { bmp.Dispose(); s.Status = "클립보드에 복사하지 못했습니다."; }
+            try { Ui.CopyImage(bmp); s.Status = "결과 이미지를 복사했습니다. Ctrl+V로 붙여 넣으세요."; }
+            catch { s.Status = "클립보드에 복사하지 못했습니다."; }
             UpdateView();
         }
     }

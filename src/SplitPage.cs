@@ -37,11 +37,6 @@ namespace HuntMultiView
         /// </summary>
         private List<SplitShare> _last;
         private long _lastNet, _lastPrice;
-        /// <summary>
-        /// The image on the clipboard. It stays alive there, because Mono's X11 clipboard converts
-        /// it only when a program asks for it; the next copy frees it.
-        /// </summary>
-        private Bitmap _copied;
 
         public SplitPage()
         {
@@ -287,15 +282,12 @@ namespace HuntMultiView
                 rows.Add(new KeyValuePair<string, string>(s.Name == "파티장" ? "파티장 몫" : s.Name + " 분배금",
                     HuntFormat.Korean(s.Name == "파티장" ? s.Received : s.Payout)));
             }
-            // A copied bitmap is kept in _copied until the next copy; one that fails is disposed.
             var bmp = Ui.ResultCard("보스 분배", "판매 금액 " + HuntFormat.Korean(_lastPrice) + " 메소, " + _view.Mode, rows);
             // Clipboard access can throw, for example when another process holds the
             // clipboard, so a failure shows a message instead of crashing.
             try
             {
-                Clipboard.SetImage(bmp);
-                if (_copied != null) _copied.Dispose();
-                _copied = bmp;
+                Ui.CopyImage(bmp);
                 _error.Text = "";
                 // The success message is shown in the readable-amount label, and the next
                 // Compute replaces it.
@@ -303,7 +295,6 @@ namespace HuntMultiView
             }
             catch
             {
-                bmp.Dispose();
                 _error.Text = "클립보드에 복사하지 못했습니다.";
             }
         }
